@@ -1670,10 +1670,10 @@ public class ElleLixPlugin : BasePlugin
             _repetition,
             range,
             MathF.Min(_attackerScatterUnits, range * 0.25f),
-            0d,
+            _attackerLateralScatterUnits,
             _placementAttempt);
         _repAlongUnits = (float)offset.AlongUnits;
-        _repLateralUnits = 0;
+        _repLateralUnits = (float)offset.LateralUnits;
     }
 
     // The depth asked of this rep. -1 is the unset sentinel (no override given).
