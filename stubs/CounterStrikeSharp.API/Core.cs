@@ -39,7 +39,6 @@ public delegate HookResult GameEventHandler<in T>(T @event, GameEventInfo info) 
 
 public enum HookMode
 {
-    Pre,
     Post,
 }
 

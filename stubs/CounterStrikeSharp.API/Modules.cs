@@ -57,7 +57,6 @@ namespace CounterStrikeSharp.API.Modules.Utils
     public enum CsTeam
     {
         None,
-        Spectator,
         Terrorist,
         CounterTerrorist,
     }
