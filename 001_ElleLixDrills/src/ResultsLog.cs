@@ -37,18 +37,19 @@ public static class ResultsLog
         }
         catch (JsonException)
         {
-            // An unreadable file reads as empty, so a later Append overwrites its contents with
-            // only the new entry.
+            // An unreadable file reads as empty here; Append refuses it instead, so its contents
+            // are never overwritten.
             return [];
         }
     }
 
     public static string Append(string existingJson, DrillSessionResult entry)
     {
-        // Blank text is treated as an empty ledger without attempting to parse it.
+        // Blank text is treated as an empty ledger without attempting to parse it. Unreadable text
+        // throws, so a partly written ledger is left for repair rather than replaced.
         var results = string.IsNullOrWhiteSpace(existingJson)
             ? new List<DrillSessionResult>()
-            : [.. Parse(existingJson)];
+            : [.. JsonSerializer.Deserialize<ResultsFile>(existingJson, SerializerOptions)?.Results ?? []];
         results.Add(entry);
         return Serialize(results);
     }

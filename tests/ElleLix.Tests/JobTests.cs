@@ -233,7 +233,15 @@ public class JobTests
         Assert.False(DrillStatus.Parse(File.ReadAllText(game.Sellerex("status", "drill-status.json")))!.Active);
 
         game.Run("!drill 1", "wait 0.5", "kill me", "wait 2", "!drill 2");
-        var results = ResultsLog.Parse(File.ReadAllText(game.Sellerex("results", "pending-results.json")));
+        var ledger = game.Sellerex("results", "pending-results.json");
+        var results = ResultsLog.Parse(File.ReadAllText(ledger));
         Assert.Equal([("d2-long", 1, 0), ("d2-long", 0, 1)], results.Select(result => (result.DrillId, result.Wins, result.Losses)));
+
+        // A partly written ledger is kept as it is, not replaced by the next session alone.
+        var partial = File.ReadAllText(ledger)[..60];
+        File.WriteAllText(ledger, partial);
+        game.Run("wait 0.5", "kill bot", "!stopdrill");
+        Assert.Equal(partial, File.ReadAllText(ledger));
+        Assert.Contains("results log write failed", game.Log());
     }
 }

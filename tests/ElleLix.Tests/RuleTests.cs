@@ -218,12 +218,12 @@ public class RuleTests
         Assert.Equal(safe, HumanActionPlan.IsSafe(JsonSerializer.Deserialize<HumanActionPlan>(Plan.Replace(part, replacement))));
 
     [Fact]
-    public void ResultsLog_AppendStartsALedgerOnBlankOrBrokenTextAndAddsToAGoodOne()
+    public void ResultsLog_AppendStartsALedgerOnBlankTextAddsToAGoodOneAndRefusesABrokenOne()
     {
         static DrillSessionResult Entry(string id) => new() { DrillId = id, Wins = 1 };
         var one = ResultsLog.Append(" ", Entry("a"));
         Assert.Equal(["a", "b"], ResultsLog.Parse(ResultsLog.Append(one, Entry("b"))).Select(result => result.DrillId));
-        Assert.Equal(["c"], ResultsLog.Parse(ResultsLog.Append("{ broken", Entry("c"))).Select(result => result.DrillId));
+        Assert.Throws<JsonException>(() => ResultsLog.Append("{ broken", Entry("c")));
     }
 
     [Fact]
