@@ -494,13 +494,14 @@ public class ElleLixPlugin : BasePlugin
         // The pre-fight timer is stopped before the peek state is cleared, so a pending BeginFight
         // cannot restart a rep that has already ended.
         StopPreFightTimer();
+        // Released while _peekBot still names the bot whose buttons the plan held.
+        ReleaseHumanControls();
         _peekRep = null;
         _peekGeometry = null;
         _peekBot = null;
         _peekPlayer = null;
         _peekDrill = null;
         _peekEngaged = false;
-        ReleaseHumanControls();
         _humanActionPlan = null;
         _humanPlanReleased = false;
         // Releasing the bots here means a cleared rep never leaves the bot frozen by bot_stop 1.
@@ -1737,8 +1738,8 @@ public class ElleLixPlugin : BasePlugin
                 vx + dx / distance * _playerSetbackUnits,
                 vy + dy / distance * _playerSetbackUnits,
                 vz + 4f);
-        // The spawn is recorded before the teleport, so the commit check measures from the spawn
-        // even if the later fall-back replaces it.
+        // The spawn is recorded before the teleport; the later fall-back replaces it, so the commit
+        // checks measure from where the player was finally put.
         _playerRepSpawn = spawn;
         var victimAngles = new QAngle(
             (float)drill.Victim.Angles[0],
@@ -1762,7 +1763,7 @@ public class ElleLixPlugin : BasePlugin
 
             var plantedOnSpot = new Vector(
                 vx, vy, vz + 4f);
-            _playerRepSpawn = plantedOnSpot;
+            _playerRepSpawn = _playerRepStart = plantedOnSpot;
             pawn.Teleport(plantedOnSpot, victimAngles, new Vector(0, 0, 0));
             Logger.LogInformation(
                 "[SelleRex] player set-back point was blocked; started them on the death spot instead.");
