@@ -20,7 +20,7 @@ public sealed class HumanActionPlan
     /// <summary>
     /// Null, a false practice flag, any other game id or an inexact purpose string rejects the
     /// plan. Tick rate must fall in 30..128 Hz, duration in 100..5000 ms, and there must be 1..512
-    /// steps, each passing its own check.
+    /// steps, each present and passing its own check; a null steps list or step rejects it too.
     /// </summary>
     public static bool IsSafe(HumanActionPlan? plan) => plan is not null
         && plan.PracticeOnly
@@ -28,8 +28,8 @@ public sealed class HumanActionPlan
         && string.Equals(plan.Purpose, "cs2-practice-action-plan", System.StringComparison.Ordinal)
         && plan.TickHz >= 30 && plan.TickHz <= 128
         && plan.DurationMs >= 100 && plan.DurationMs <= 5_000
-        && plan.Steps.Length > 0 && plan.Steps.Length <= 512
-        && plan.Steps.All(static step => step.IsSafe());
+        && plan.Steps is not null && plan.Steps.Length > 0 && plan.Steps.Length <= 512
+        && plan.Steps.All(static step => step is not null && step.IsSafe());
 }
 public sealed class HumanActionStep
 {
