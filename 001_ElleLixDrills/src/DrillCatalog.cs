@@ -71,14 +71,15 @@ public static class DrillCatalog
         // and "a1" are distinct.
         var seen = new HashSet<string>(StringComparer.Ordinal);
 
-        foreach (var drillMap in file.Maps)
+        // An explicit null list or entry is rejected here too, rather than failing further on.
+        foreach (var drillMap in file.Maps ?? throw new DrillCatalogException("Drill file is missing its maps."))
         {
-            if (string.IsNullOrWhiteSpace(drillMap.Map))
+            if (string.IsNullOrWhiteSpace(drillMap?.Map))
             {
                 throw new DrillCatalogException("A drill map entry is missing its map name.");
             }
 
-            foreach (var drill in drillMap.Drills)
+            foreach (var drill in drillMap.Drills ?? throw new DrillCatalogException($"The {drillMap.Map} entry is missing its drills."))
             {
                 // Validation runs before the duplicate check, so a blank id is reported as missing
                 // rather than as a duplicate.
@@ -143,7 +144,7 @@ public static class DrillCatalog
 
     private static void ValidateDrill(string map, DrillEntry drill)
     {
-        if (string.IsNullOrWhiteSpace(drill.Id))
+        if (string.IsNullOrWhiteSpace(drill?.Id))
         {
             throw new DrillCatalogException($"A drill on {map} is missing its id.");
         }
@@ -252,17 +253,17 @@ public static class DrillCatalog
 
     private static void ValidateActor(string map, string id, string role, DrillActor actor, bool requireWeapon)
     {
-        var pos = actor.Position;
+        var pos = actor?.Position;
 
-        // A missing array, a wrong length, or any coordinate beyond ±32768 or not finite all fail.
-        // Example: [0, 0, 40000] is rejected.
+        // A missing actor or array, a wrong length, or any coordinate beyond ±32768 or not finite
+        // all fail. Example: [0, 0, 40000] is rejected.
         if (pos is null or not { Length: 3 } ||
             pos.Any(value => !double.IsFinite(value) || Math.Abs(value) > 32768d))
         {
             throw new DrillCatalogException($"Drill {id} on {map} has an invalid {role} position.");
         }
 
-        var ang = actor.Angles;
+        var ang = actor!.Angles;
 
         // Angles only need to be finite; any pitch or yaw magnitude passes.
         if (ang is null or not { Length: 2 } ||
