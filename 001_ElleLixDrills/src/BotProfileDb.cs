@@ -156,6 +156,11 @@ public static class BotProfileDb
             if (rung.Opponent is null || rung.BandId.Length == 0 || byBand.ContainsKey(rung.BandId))
                 continue;
             var names = BandBots(rung.BandId);
+            // A band whose names are already taken takes its ordinal after an underscore, which no
+            // other name holds, so every Template stays unique.
+            var taken = templates.Select(template => template.Name).ToHashSet(StringComparer.Ordinal);
+            if (new[] { names.Matched, names.Twitchy, names.Steady, names.Easier, names.Harder }.Any(taken.Contains))
+                names = BandBots(rung.BandId, "_" + (byBand.Count + 1));
             byBand[rung.BandId] = names;
             AppendVariants(templates, names, FromOpponent(rung.Opponent), rung.Opponent.Aggression,
                 WeaponPreference(rung.Opponent.Weapon), rung.Opponent.ReactionSpread);
@@ -196,15 +201,16 @@ public static class BotProfileDb
     }
 
     /// <summary>Unique bot names for one skill-ladder band's opposition — disjoint from drills.</summary>
-    private static BotVariantNames BandBots(string bandId)
+    private static BotVariantNames BandBots(string bandId, string clash = "")
     {
         // Distinct band ids that reduce to the same letters and digits, or that share their first
-        // 12 characters, produce identical names. The FLB prefix keeps band names apart from the
-        // FLD drill names.
+        // 12 characters, reduce to the same token; Build tells them apart with the clash suffix.
+        // The FLB prefix keeps band names apart from the FLD drill names.
         var alphanumeric = new string(bandId.Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
         // An id with no letters or digits falls back to the fixed token BAND.
         if (alphanumeric.Length == 0) alphanumeric = "BAND";
         if (alphanumeric.Length > 12) alphanumeric = alphanumeric[..12];
+        alphanumeric += clash;
         return new BotVariantNames
         {
             Matched = "FLB" + alphanumeric,
