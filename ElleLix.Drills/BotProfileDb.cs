@@ -397,7 +397,7 @@ public static class BotProfileDb
     {
         // Derived from skill alone, ignoring the variant factors: skill 60 gives an offset scale
         // of 0.35 and an interval of 0.55.
-        var recoilControl = Clamp(0.62 - (profile.Skill * 0.0045), 0.12, 0.6);
+        var aimFocusOffsetScale = Clamp(0.62 - (profile.Skill * 0.0045), 0.12, 0.6);
         var aimFocusInterval = Clamp(0.85 - (profile.Skill * 0.005), 0.25, 0.85);
         // Skill and aggression are rounded to whole numbers; timings keep up to three decimals.
         builder.Append($"\tSkill = {F(Math.Round(profile.Skill))}\n");
@@ -406,7 +406,7 @@ public static class BotProfileDb
         builder.Append($"\tAggression = {F(Math.Round(aggression))}\n");
         builder.Append($"\tAimFocusInitial = {F(profile.AimFocusInitial)}\n");
         builder.Append($"\tAimFocusDecay = {F(profile.AimFocusDecay)}\n");
-        builder.Append($"\tAimFocusOffsetScale = {F(recoilControl)}\n");
+        builder.Append($"\tAimFocusOffsetScale = {F(aimFocusOffsetScale)}\n");
         builder.Append($"\tAimFocusInterval = {F(aimFocusInterval)}\n");
         if (preference is not null)
             builder.Append($"\tWeaponPreference = {preference}\n");

@@ -656,10 +656,10 @@ public class ElleLixPlugin : BasePlugin
             for (var index = 0; index < _mapDrills.Count; index++)
             {
                 var drill = _mapDrills[index];
-                var aggression = drill.Opponent is { } opponent
+                var versus = drill.Opponent is { } opponent
                     ? $" · vs {opponent.Weapon ?? "mixed"} bot ({opponent.Confidence})"
                     : "";
-                Reply(player, $"  {index + 1}. {drill.Title} ({drill.Stats.HeadshotRatePercent}% HS){aggression}");
+                Reply(player, $"  {index + 1}. {drill.Title} ({drill.Stats.HeadshotRatePercent}% HS){versus}");
             }
         }
 
