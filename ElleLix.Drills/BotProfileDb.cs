@@ -84,11 +84,11 @@ public static class BotProfileDb
     /// <summary>Career-level bot names.</summary>
     public static readonly BotVariantNames CareerBots = new()
     {
-        Matched = "FLMatched",
-        Twitchy = "FLTwitchy",
-        Steady = "FLSteady",
-        Easier = "FLEasier",
-        Harder = "FLHarder"
+        Matched = MatchedBotName,
+        Twitchy = TwitchyBotName,
+        Steady = SteadyBotName,
+        Easier = EasierBotName,
+        Harder = HarderBotName
     };
     /// <summary>Career-level matched, twitchy, steady rotation.</summary>
     public static readonly IReadOnlyList<string> MatchedRotation = CareerBots.MatchedRotation;

@@ -67,10 +67,9 @@ public sealed class PeekGeometry
         // Progress outside 0 to 1 is clamped, so callers can overshoot without leaving the path.
         var amount = Math.Clamp(progress, 0, 1);
         var remainingDepth = depthUnits * (1 - amount);
-        var swell = amount;
         return new PeekPoint(
-            _anchorX + (_backX * remainingDepth) + (_lateralX * lateralUnits * swell),
-            _anchorY + (_backY * remainingDepth) + (_lateralY * lateralUnits * swell),
+            _anchorX + (_backX * remainingDepth) + (_lateralX * lateralUnits * amount),
+            _anchorY + (_backY * remainingDepth) + (_lateralY * lateralUnits * amount),
             _anchorZ);
     }
 

@@ -30,7 +30,7 @@ public static class SpawnScatter
         // The along value is clamped to 0 to 160 whatever the center; lateral spans plus or minus
         // the clamped spread.
         return new SpawnOffset(
-            Math.Clamp(centerUnits + (((random.NextDouble() * 2) - 1) * along), 0, MaximumAlongUnits),
+            Math.Clamp(centerUnits + (((random.NextDouble() * 2) - 1) * along), MinimumAlongUnits, MaximumAlongUnits),
             ((random.NextDouble() * 2 - 1) * lateral));
     }
 }
