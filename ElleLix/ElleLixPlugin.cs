@@ -426,9 +426,9 @@ public class ElleLixPlugin : BasePlugin
     {
         // These are the engine's input bits. All six are cleared before the step's own are set, so
         // a key held in the previous step never lingers into this one.
-        const ulong ClearMovement = 8 | 16 | 512 | 1024 | 1 | 4;
         const ulong Forward = 8, Back = 16, Left = 512, Right = 1024;
         const ulong Attack = 1, Duck = 4;
+        const ulong ClearMovement = Forward | Back | Left | Right | Attack | Duck;
         var buttons = pawn.MovementServices?.Buttons;
         if (buttons == null) return;
 
@@ -1717,7 +1717,7 @@ public class ElleLixPlugin : BasePlugin
         pawn.Teleport(
             AttackerSpawn(drill),
             new QAngle((float)drill.Attacker.Angles[0], (float)drill.Attacker.Angles[1], 0),
-            new Vector(0, 0, 0));
+            ZeroVelocity);
     }
 
     private void TeleportPlayerToApproach(CCSPlayerPawn pawn, DrillEntry drill)
@@ -1745,7 +1745,7 @@ public class ElleLixPlugin : BasePlugin
             (float)drill.Victim.Angles[0],
             (float)drill.Victim.Angles[1],
             0);
-        pawn.Teleport(spawn, victimAngles, new Vector(0, 0, 0));
+        pawn.Teleport(spawn, victimAngles, ZeroVelocity);
         // The death spot itself is not checked; only a set-back spot can land in a wall.
         if (_playerSetbackUnits <= 0f) return;
 
@@ -1764,7 +1764,7 @@ public class ElleLixPlugin : BasePlugin
             var plantedOnSpot = new Vector(
                 vx, vy, vz + 4f);
             _playerRepSpawn = _playerRepStart = plantedOnSpot;
-            pawn.Teleport(plantedOnSpot, victimAngles, new Vector(0, 0, 0));
+            pawn.Teleport(plantedOnSpot, victimAngles, ZeroVelocity);
             Logger.LogInformation(
                 "[SelleRex] player set-back point was blocked; started them on the death spot instead.");
         });
@@ -1778,7 +1778,7 @@ public class ElleLixPlugin : BasePlugin
                 (float)actor.Position[1],
                 (float)actor.Position[2] + 4f),
             new QAngle((float)actor.Angles[0], (float)actor.Angles[1], 0),
-            new Vector(0, 0, 0));
+            ZeroVelocity);
     }
 
     private static void EquipLoadout(
