@@ -1511,7 +1511,7 @@ public class ElleLixPlugin : BasePlugin
             // The bot counts as settled if it is within 24 units of the intended height. A larger
             // drop or lift means it fell through or was pushed out.
             var onGround = SpawnScatter.SettledOnSurface(
-                intended.Z, settled.Z, 24d);
+                intended.Z, settled.Z, AttackerSpawnLiftUnits);
 
             if (_placementDiagnostics)
             {
